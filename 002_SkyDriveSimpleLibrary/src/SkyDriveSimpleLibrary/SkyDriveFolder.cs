@@ -1,0 +1,7 @@
+public class SkyDriveFolder : SkyDriveItem
+{
+
+    public SkyDriveFolder() : base()
+    {
+    }
+}
