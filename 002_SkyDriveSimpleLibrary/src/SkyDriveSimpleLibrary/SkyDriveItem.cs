@@ -1,0 +1,10 @@
+public class SkyDriveItem
+{
+
+    public string Name;
+    public string WebDAVUrl;
+
+    public SkyDriveItem()
+    {
+    }
+}
