@@ -18,6 +18,7 @@ public class PassportConnection
     string _PassportLocation;
 
     public string UserAgent { get; set; }
+    public string NexusUrl { get; set; }
     public PassportConnection(string userName, string password)
     {
         _UserName = userName;
@@ -26,6 +27,7 @@ public class PassportConnection
         _PassportParams = null;
         _PassportLocation = null;
         UserAgent = "Microsoft-WebDAV-MiniRedir/6.1.7600";
+        NexusUrl = "https://nexus.passport.com/rdr/pprdr.asp";
     }
 
     public HttpWebResponse SendRequest(string url)
@@ -104,6 +106,7 @@ public class PassportConnection
             // Send the request, which usually results in an http 401 and asking us to authenticate
             HttpWebResponse resp = SendRequest(req);
             if (CheckPassportAuthentication(resp)) {
+                resp.Close();
                 // Ask the passport nexus for the login url
                 string loginUrl = GetPassportLoginUrl();
                 
@@ -144,10 +147,11 @@ public class PassportConnection
 
     string GetPassportLoginUrl()
     {
-        HttpWebResponse resp = SendRequest(CreateRequest(new InternalWebRequest("GET", "https://nexus.passport.com/rdr/pprdr.asp")));
+        HttpWebResponse resp = SendRequest(CreateRequest(new InternalWebRequest("GET", NexusUrl)));
         // The header PassportURLs holds the login url in its DALogin parameter
 
         string passportURLs = resp.Headers["PassportURLs"];
+        resp.Close();
         if (string.IsNullOrEmpty(passportURLs)) throw new PassportException(PassportException.Reason.Protocol, "Expected header PassportURLs in GetPassportLoginUrl");
         Dictionary<string, string> v = ParseHeaderParams(passportURLs);
         string loginUrl;
@@ -177,6 +181,7 @@ public class PassportConnection
         }
 
         string authInfo = resp.Headers["Authentication-Info"];
+        resp.Close();
         if (string.IsNullOrEmpty(authInfo)) throw new PassportException(PassportException.Reason.Protocol, "Expected header Authentication-Info in GetPassportToken");
         
         // We don't care about the prefix Passport1.4:

@@ -5,14 +5,17 @@ using System.Xml;
 public class SkyDriveConnection : PassportConnection
 {
 
+    public string ServiceUrl { get; set; }
+
     public SkyDriveConnection(string userName, string password) : base(userName, password)
     {
+        ServiceUrl = "http://docs.live.net/SkyDocsService.svc";
     }
 
     public SkyDriveFolder[] GetDavFolders()
     {
         const string envelope = @"<?xml version=""1.0"" encoding=""utf-8""?><s:Envelope xmlns:s=""http://schemas.xmlsoap.org/soap/envelope/""><s:Body><GetWebAccountInfoRequest xmlns=""http://schemas.microsoft.com/clouddocuments""><BaseRequest xmlns:i=""http://www.w3.org/2001/XMLSchema-instance""><ClientAppId>Microsoft Office/14.0 (Windows NT 6.1; Microsoft Word 14.0.4536; Pro)</ClientAppId><Market>en-US</Market><SkyDocsServiceVersion>v1.0</SkyDocsServiceVersion></BaseRequest><GetReadWriteLibrariesOnly>true</GetReadWriteLibrariesOnly></GetWebAccountInfoRequest></s:Body></s:Envelope>";
-        HttpWebResponse resp = SendSoapRequest("http://docs.live.net/SkyDocsService.svc", "GetWebAccountInfo", envelope);
+        HttpWebResponse resp = SendSoapRequest(ServiceUrl, "GetWebAccountInfo", envelope);
         XmlDocument xmlDoc = new XmlDocument();
         xmlDoc.XmlResolver = null;
         xmlDoc.LoadXml(GetResponseData(resp));
