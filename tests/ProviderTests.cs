@@ -29,9 +29,7 @@ public class ProviderTests : IDisposable
     public void FoldersAreTheSubkeysThenTheEndMark()
     {
         string[] folders = _Provider.NSEnumFolderObjects(_Key);
-        Assert.Equal(3, folders.Length);
-        Assert.Equal(new[] { _Key + @"\alpha", _Key + @"\beta" }, new[] { folders[0], folders[1] }.OrderBy(f => f), StringComparer.OrdinalIgnoreCase);
-        Assert.Equal("", folders[2]);
+        Assert.Equal(new[] { _Key + @"\alpha", _Key + @"\beta", "" }, folders.Take(2).OrderBy(f => f).Concat(folders.Skip(2)), StringComparer.OrdinalIgnoreCase);
     }
 
     [Fact]

@@ -19,10 +19,10 @@ public class SkyDriveTests : IDisposable
         File.WriteAllText(Path.Combine(_Root, "Documents", "notes.txt"), "hello SkyDrive");
         File.SetLastWriteTimeUtc(Path.Combine(_Root, "Documents", "notes.txt"), Modified);
         File.WriteAllText(Path.Combine(_Root, "Documents", "Reports", "q3.txt"), "q3");
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         _Stub = new SkyDriveStub(port, _Root, "alice", "s3cret, really");
     }
 
