@@ -66,6 +66,7 @@ public class SkyDriveStub
     {
         string auth = req.Headers["Authorization"];
         string path = Uri.UnescapeDataString(req.Url.AbsolutePath.Substring(1));
+        string local = LocalPath(path);
         if (path == NexusPath) {
             resp.AddHeader("PassportURLs", "DARealm=Passport.Net,DALogin=" + BaseUrl + LoginPath);
         } else if (path == LoginPath) {
@@ -85,12 +86,12 @@ public class SkyDriveStub
             Write(resp, new XElement(s + "Envelope", new XElement(s + "Body", new XElement(ms + "GetWebAccountInfoResponse",
                 new DirectoryInfo(_Root).GetDirectories().Select(d => new XElement(ms + "Library",
                     new XElement(ms + "DisplayName", d.Name), new XElement(ms + "DavUrl", DavUrl(d))))))));
-        } else if (req.HttpMethod == "PROPFIND" && Directory.Exists(LocalPath(path))) {
-            DirectoryInfo dir = new DirectoryInfo(LocalPath(path));
+        } else if (req.HttpMethod == "PROPFIND" && Directory.Exists(local)) {
+            DirectoryInfo dir = new DirectoryInfo(local);
             resp.StatusCode = 207;
             Write(resp, new XElement(Dav + "multistatus", new[] { dir }.Concat(dir.GetFileSystemInfos()).Select(DavResponse)));
-        } else if (req.HttpMethod == "GET" && File.Exists(LocalPath(path))) {
-            byte[] data = File.ReadAllBytes(LocalPath(path));
+        } else if (req.HttpMethod == "GET" && File.Exists(local)) {
+            byte[] data = File.ReadAllBytes(local);
             resp.OutputStream.Write(data, 0, data.Length);
         } else {
             resp.StatusCode = 404;
