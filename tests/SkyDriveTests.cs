@@ -19,11 +19,16 @@ public class SkyDriveTests : IDisposable
         File.WriteAllText(Path.Combine(_Root, "Documents", "notes.txt"), "hello SkyDrive");
         File.SetLastWriteTimeUtc(Path.Combine(_Root, "Documents", "notes.txt"), Modified);
         File.WriteAllText(Path.Combine(_Root, "Documents", "Reports", "q3.txt"), "q3");
+        _Stub = new SkyDriveStub(FreePort(), _Root, "alice", "s3cret, really");
+    }
+
+    static int FreePort()
+    {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        _Stub = new SkyDriveStub(port, _Root, "alice", "s3cret, really");
+        return port;
     }
 
     public void Dispose()
@@ -75,6 +80,17 @@ public class SkyDriveTests : IDisposable
     }
 
     [Fact]
+    public void AnErrorReachesTheCaller()
+    {
+        SkyDriveConnection conn = Connect("s3cret, really");
+        HttpWebResponse resp = conn.SendRequest(Documents(conn).WebDAVUrl + "/missing.txt");
+        Assert.Equal(HttpStatusCode.NotFound, resp.StatusCode);
+        Assert.Contains("missing.txt", PassportConnection.GetResponseData(resp));
+        conn.ServiceUrl = string.Format("http://127.0.0.1:{0}/SkyDocsService.svc", FreePort());
+        Assert.Throws<WebException>(() => conn.GetDavFolders());
+    }
+
+    [Fact]
     public void AWrongPasswordFailsAuthentication()
     {
         PassportException e = Assert.Throws<PassportException>(() => Connect("wrong").GetDavFolders());
@@ -85,7 +101,7 @@ public class SkyDriveTests : IDisposable
     public void ANexusWithoutPassportURLsIsAProtocolError()
     {
         SkyDriveConnection conn = Connect("s3cret, really");
-        conn.NexusUrl = _Stub.ServiceUrl;
+        conn.NexusUrl = _Stub.BaseUrl + "dav/";
         PassportException e = Assert.Throws<PassportException>(() => conn.GetDavFolders());
         Assert.Equal(PassportException.Reason.Protocol, e.Why);
     }

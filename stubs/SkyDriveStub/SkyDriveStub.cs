@@ -1,6 +1,7 @@
 // SkyDriveStub: a stand-in for the services that SkyDriveSimpleLibrary calls, which are gone.
 // Passport 1.4 (nexus and login server) is a plain stand-in that knows one account; the SkyDrive
 // service (SkyDocs SOAP and WebDAV) serves a real folder: each subfolder of it is a library.
+// Without a token, the SOAP service asks for Passport with a 401 and WebDAV with a redirect.
 // Usage: SkyDriveStub <port> <folder> <user name> <password>
 using System;
 using System.Collections.Generic;
@@ -78,7 +79,7 @@ public class SkyDriveStub
                 resp.StatusCode = 401;
             }
         } else if (!_Tokens.Contains(Param(auth, "from-PP"))) {
-            resp.StatusCode = 302;
+            resp.StatusCode = path == ServicePath ? 401 : 302;
             resp.AddHeader("WWW-Authenticate", "Passport1.4 lc=1033,id=1,wp=MBI");
             resp.AddHeader("Location", BaseUrl + LoginPath);
         } else if (req.HttpMethod == "POST" && path == ServicePath) {
@@ -95,6 +96,8 @@ public class SkyDriveStub
             resp.OutputStream.Write(data, 0, data.Length);
         } else {
             resp.StatusCode = 404;
+            byte[] data = Encoding.UTF8.GetBytes("Not found: " + path);
+            resp.OutputStream.Write(data, 0, data.Length);
         }
     }
 

@@ -104,7 +104,13 @@ public class PassportConnection
         try {
             HttpWebRequest req = CreateRequest(reqSpec);
             // Send the request, which usually results in an http 401 and asking us to authenticate
-            HttpWebResponse resp = SendRequest(req);
+            HttpWebResponse resp;
+            try {
+                resp = SendRequest(req);
+            } catch (WebException e) {
+                if (e.Response == null) throw;
+                resp = (HttpWebResponse)e.Response;
+            }
             if (CheckPassportAuthentication(resp)) {
                 resp.Close();
                 // Ask the passport nexus for the login url
@@ -120,10 +126,7 @@ public class PassportConnection
             return resp;
         } catch (WebException e) {
             Trace.WriteLine(string.Format("WebException: {0}", e.Message));
-            StreamReader sr = new StreamReader(e.Response.GetResponseStream(), true);
-            string error = sr.ReadToEnd();
-            Trace.WriteLine(error);
-            sr.Close();
+            if (e.Response == null) throw;
             return (HttpWebResponse)e.Response;
         }
     }
@@ -176,7 +179,7 @@ public class PassportConnection
             resp = SendRequest(CreateRequest(reqSpec));
         } catch (WebException e) {
             resp = (HttpWebResponse)e.Response;
-            if (resp.StatusCode == HttpStatusCode.Unauthorized) throw new PassportException(PassportException.Reason.Authentication, "Authentication did not succeed in GetPassportToken. Wrong user name or password.");
+            if (resp != null && resp.StatusCode == HttpStatusCode.Unauthorized) throw new PassportException(PassportException.Reason.Authentication, "Authentication did not succeed in GetPassportToken. Wrong user name or password.");
             throw;
         }
 
