@@ -119,9 +119,8 @@ public class PassportConnection
                 // Log in with user name and password and get back a token
                 string token = GetPassportToken(loginUrl);
                 req = CreateRequest(reqSpec);
-                string Authorization = string.Format("Passport1.4 from-PP={0}", token);
-                req.Headers.Add("Authorization", Authorization);
-                resp = (HttpWebResponse)req.GetResponse();
+                req.Headers.Add("Authorization", string.Format("Passport1.4 from-PP={0}", token));
+                resp = SendRequest(req);
             }
             return resp;
         } catch (WebException e) {
@@ -202,7 +201,7 @@ public class PassportConnection
     static private Dictionary<string, string> ParseHeaderParams(string header)
     {
         Dictionary<string, string> v = new Dictionary<string, string>();
-        foreach (string part in header.Split(new char[] { ',' })) {
+        foreach (string part in header.Split(',')) {
             int i = part.IndexOf('=');
             if (i >= 0) {
                 // Parts without '=' are skipped.
