@@ -24,7 +24,7 @@ public class SkyDriveConnection : PassportConnection
         XmlNodeList libNodes = xmlDoc.SelectNodes("//ms:Library", nsmgr);
         SkyDriveFolder[] res = new SkyDriveFolder[libNodes.Count];
         for (int i = 0; i < libNodes.Count; i++) {
-            XmlElement libNode = libNodes[i] as XmlElement;
+            XmlNode libNode = libNodes[i];
             SkyDriveFolder folder = new SkyDriveFolder();
             folder.Name = libNode.SelectSingleNode("ms:DisplayName", nsmgr).InnerText;
             folder.WebDAVUrl = libNode.SelectSingleNode("ms:DavUrl", nsmgr).InnerText;
@@ -49,7 +49,7 @@ public class SkyDriveConnection : PassportConnection
         // Skip the first node, which represents this folder
         SkyDriveItem[] items = new SkyDriveItem[respNodes.Count - 1];
         for (int i = 1; i < respNodes.Count; i++) {
-            XmlElement respNode = respNodes[i] as XmlElement;
+            XmlNode respNode = respNodes[i];
             string isFolder = respNode.SelectSingleNode("d:propstat/d:prop/d:isFolder", nsmgr).InnerText;
             if (isFolder == "t") {
                 SkyDriveFolder f = new SkyDriveFolder();
